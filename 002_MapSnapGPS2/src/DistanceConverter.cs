@@ -38,17 +38,16 @@ namespace MapSnapGPS2
                     break;
 
                 case "miles":
-                    // This uses 1 mile = 8/5 km = 1600 m, not 1609.344 m, so 1 mile gives 1600 and
-                    // 1 foot gives about 0.303 m.
-                    metres = value * 8.0 / 5 * 1000;
+                    // 1 mile = 1609.344 m = 5280 feet = 63360 inches.
+                    metres = value * 1609.344;
                     break;
 
                 case "feet":
-                    metres = value / 5280 * 8.0 / 5 * 1000;
+                    metres = value / 5280 * 1609.344;
                     break;
 
                 case "inches":
-                    metres = value / 5280 / 12 * 8.0 / 5 * 1000;
+                    metres = value / 5280 / 12 * 1609.344;
                     break;
 
                 // An unknown input unit gives 0 metres, so the result is 0 whatever the output
@@ -67,15 +66,15 @@ namespace MapSnapGPS2
                     return metres / 1000;
 
                 case "miles":
-                    // This is the inverse of the factor above. For example, 1600 m gives 1 mile
+                    // This is the inverse of the factor above. For example, 1609.344 m gives 1 mile
                     // and 5280 feet.
-                    return metres / 1000 * 5 / 8;
+                    return metres / 1609.344;
 
                 case "feet":
-                    return metres / 1000 * 5 / 8 * 5280;
+                    return metres / 1609.344 * 5280;
 
                 case "inches":
-                    return metres / 1000 * 5 / 8 * 5280 * 12;
+                    return metres / 1609.344 * 5280 * 12;
             }
 
             // This is reached for an unknown output unit.
