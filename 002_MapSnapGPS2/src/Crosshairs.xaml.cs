@@ -50,6 +50,8 @@ namespace MapSnapGPS2
 		public Crosshairs()
 		{
 			InitializeComponent();
+			// The fade animates the control's own Opacity, which its host reads and sets.
+			System.Windows.Media.Animation.Storyboard.SetTarget(animateCrosshairsOpacity, this);
 		}
 
 		#endregion

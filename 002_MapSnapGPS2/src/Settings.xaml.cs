@@ -11,8 +11,6 @@ using Microsoft.Phone.Tasks;
 using System.Windows.Resources;
 using Microsoft.Phone.Shell;
 using System.Runtime.Serialization.Json;
-using Camera_SDK;
-using Camera_SDK.Helpers;
 
 namespace MapSnapGPS2
 {

@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Media;
 
@@ -18,6 +19,16 @@ namespace MapSnapGPS2
                 p = t.Transform(p);
 
             return p;
+        }
+
+        public static Point Centre(this Rect rect)
+        {
+            return new Point(rect.X + rect.Width / 2, rect.Y + rect.Height / 2);
+        }
+
+        public static double DistanceTo(this Point p1, Point p2)
+        {
+            return Math.Sqrt(Math.Pow(p1.X - p2.X, 2) + Math.Pow(p1.Y - p2.Y, 2));
         }
 
         public static Rect TransformBoundsUsingChildren(this TransformGroup group, Rect r)
