@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -54,6 +55,40 @@ namespace MapSnapGPS2
             FlipBack();
         }
 
+        private void buttonSave_Click(object sender, EventArgs e)
+        {
+            double distance;
+            try
+            {
+                distance = double.Parse(textBoxDistance.Text, CultureInfo.InvariantCulture);
+                if (!(distance > 0))
+                {
+                    throw new FormatException();
+                }
+            }
+            catch
+            {
+                MessageBox.Show(Messages.EnterValidDistance, Messages.InvalidDistanceEntered, MessageBoxButton.OK);
+                return;
+            }
+
+            if (PixelsBetween(_scalePoint1, _scalePoint2) == 0)
+            {
+                MessageBox.Show(Messages.SelectDifferentPoints, Messages.IdenticalPointsSelected, MessageBoxButton.OK);
+                return;
+            }
+
+            var units = (string)((ListBoxItem)this.listBoxUnits.SelectedItem).Content;
+            App.Scaler.AddScale(_scalePoint1, _scalePoint2, DistanceConverter.ConvertDistance(distance, units, "metres"));
+            FlipBack();
+        }
+
+        private void PhoneApplicationPage_Loaded(object sender, RoutedEventArgs e)
+        {
+            this.scaleCanvas.SetSource(App.Image, _scalePoint1, _scalePoint2);
+            EnableDeleteButton(App.Scaler.HasExplicitScale);
+        }
+
         /// <summary>
         /// This assumes the delete button is the first application bar button.
         /// </summary>
@@ -85,6 +120,10 @@ namespace MapSnapGPS2
             if (PhoneApplicationService.Current.State.ContainsKey("EditScale_ScaleUnitsIndex"))
             {
                 this.listBoxUnits.SelectedIndex = (int)PhoneApplicationService.Current.State["EditScale_ScaleUnitsIndex"];
+            }
+            if (PhoneApplicationService.Current.State.ContainsKey("EditScale_ScaleDistance"))
+            {
+                this.textBoxDistance.Text = (string)PhoneApplicationService.Current.State["EditScale_ScaleDistance"];
             }
             // Only the presence of point 1 is checked, and point 2 is then assumed to be there
             // too, because both are always saved together.
