@@ -173,6 +173,9 @@ namespace MapSnapGPS2
                 return;
             }
 
+            imageFileName = e.OriginalFileName;
+            imageStream = e.ChosenPhoto;
+
             // Saving the captured photo to the media library is best effort. A failure still lets
             // the image load.
             try
@@ -188,8 +191,8 @@ namespace MapSnapGPS2
             {
             }
 
-            // This uses imageStream and imageFileName, which are only set by the photo chooser
-            // handler, not from e.
+            // The save has read the photo, so the loader reads it again from its start.
+            imageStream.Seek(0, SeekOrigin.Begin);
             StartImageLoader();
         }
 
