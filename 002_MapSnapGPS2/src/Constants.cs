@@ -75,5 +75,8 @@ namespace MapSnapGPS2
         // Maximum size of any texture, N^2. Should we get the WriteableBitmap size out of memory, use a lower value. 
         // Testing on an emulated WP7, 2048^2 works, even on an 800x480 screen which should give 1024x1024 as a max texture size.
         public static int MaximumTextureSize = 2048;
+
+        // The most track log points drawn when the log is handed to the map; a longer log is thinned to about this many.
+        public static int MaximumDisplayedTrackPoints = 250;
     }
 }

@@ -236,9 +236,9 @@ namespace MapSnapGPS2
                 double scale;
                 App.Scaler.GetScale(out scale);
                 scaleMarker.PixelsPerMetre = scale;
-                // The whole existing track log is handed to the viewer once calibration succeeds;
-                // later points arrive one at a time through logger_AccuratePositionFound.
-                imageViewer.SetTrackLogEntries(App.TrackLogger.LogEntries);
+                // The existing track log, thinned for display, is handed to the viewer once calibration
+                // succeeds; later points arrive one at a time through logger_AccuratePositionFound.
+                imageViewer.SetTrackLogEntries(App.TrackLogger.GetLogForDisplay(Constants.MaximumDisplayedTrackPoints));
 
                 OrientOrientationMarker();
             }
@@ -366,7 +366,7 @@ namespace MapSnapGPS2
             imageViewer.DeepZoomPaused = false;
 
             if (App.TrackLogger != null && App.Scaler != null && App.Scaler.IsScaled)
-                imageViewer.SetTrackLogEntries(App.TrackLogger.LogEntries);
+                imageViewer.SetTrackLogEntries(App.TrackLogger.GetLogForDisplay(Constants.MaximumDisplayedTrackPoints));
 
             SetButtonImages();
 
