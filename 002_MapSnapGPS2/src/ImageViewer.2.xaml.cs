@@ -804,7 +804,7 @@ namespace MapSnapGPS2
             // The thumbnail outline uses the inverse of the downscaled view, so it shows where the
             // screen lies on the map.
             rectanglePreviewViewport.RenderTransform
-                = imageTransforms.DownScale(previewWindowScale).Inverse;
+                = (Transform)imageTransforms.DownScale(previewWindowScale).Inverse;
 
             // The inverse transform shrinks the outline by the zoom factor, so the stroke is
             // multiplied by the same factor to stay about 1 pixel wide.
