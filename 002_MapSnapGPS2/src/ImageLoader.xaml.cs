@@ -331,9 +331,11 @@ namespace MapSnapGPS2
             // Selecting an image can take a long time because we load the back page
             PhoneApplicationService.Current.UserIdleDetectionMode = IdleDetectionMode.Disabled;
 
-            // The State indexer throws if the key is absent, so the caller must set it before
-            // navigating here. True opens the photo chooser and false opens the camera.
-            object loadFromFile = PhoneApplicationService.Current.State["ImageLoader_LoadFromFile"];
+            // True opens the photo chooser and false opens the camera. The key is absent when the
+            // chooser or camera returns here, and their Completed handlers carry on from there.
+            object loadFromFile;
+            if (!PhoneApplicationService.Current.State.TryGetValue("ImageLoader_LoadFromFile", out loadFromFile))
+                return;
 
             // Redirect back if invalid input was passed
             if (loadFromFile == null)

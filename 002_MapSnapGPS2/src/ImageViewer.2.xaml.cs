@@ -1166,7 +1166,7 @@ namespace MapSnapGPS2
 
                         var oldImage = new BitmapImage();
                         oldImage.SetSource(new MemoryStream(buffer));
-                        tileData.IsLoaded = false;
+                        tileData.IsLoaded = true;
                         tile.Source = oldImage;
                     }
                 }

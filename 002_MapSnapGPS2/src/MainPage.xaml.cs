@@ -362,6 +362,17 @@ namespace MapSnapGPS2
 
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
+            // The NewImage flag is read and removed before it is used, so it triggers at most one
+            // clearing of viewer state per new image.
+            bool hasNewImage = PhoneApplicationService.Current.State.ContainsKey("NewImage");
+            PhoneApplicationService.Current.State.Remove("NewImage");
+            if (hasNewImage)
+            {
+                if (App.Image == null)
+                    gridLoadImageButtonContainer.Visibility = Visibility.Visible;
+                imageViewer.ClearState();
+                SetApplicationBarItemStates();
+            }
             imageViewer.RestoreState();
             imageViewer.DeepZoomPaused = false;
 
@@ -375,17 +386,6 @@ namespace MapSnapGPS2
             if (planeProjection.RotationY != 0d) FlipIn();
 
             imageViewer.EnableDeepZoom = IsolatedStorageSettings.ApplicationSettings.Contains("EnableDeepZoom") && (bool)IsolatedStorageSettings.ApplicationSettings["EnableDeepZoom"];
-            // The NewImage flag is read and removed before it is used, so it triggers at most one
-            // clearing of viewer state per new image.
-            bool hasNewImage = PhoneApplicationService.Current.State.ContainsKey("NewImage");
-            PhoneApplicationService.Current.State.Remove("NewImage");
-            if (hasNewImage)
-            {
-                if (App.Image == null)
-                    gridLoadImageButtonContainer.Visibility = Visibility.Visible;
-                imageViewer.ClearState();
-                SetApplicationBarItemStates();
-            }
         }
 
         private void SetButtonImages()
