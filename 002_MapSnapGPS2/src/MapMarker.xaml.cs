@@ -8,11 +8,13 @@ namespace MapSnapGPS2
     public partial class MapMarker : UserControl
     {
         /// <summary>
-        /// The registered default of "1" is not linked to the property below, which reads and
-        /// writes the TextBlock directly, so bindings to MarkerText do not reach the text.
+        /// The registered default is "1". A value set through the property system, as the XAML
+        /// loader and bindings do, is copied into the TextBlock by the change callback.
         /// </summary>
         public static readonly DependencyProperty MarkerTextProperty =
-            DependencyProperty.Register("MarkerText", typeof(string), typeof(MapMarker), new PropertyMetadata("1"));
+            DependencyProperty.Register("MarkerText", typeof(string), typeof(MapMarker), new PropertyMetadata("1",
+                (DependencyObject d, DependencyPropertyChangedEventArgs e) =>
+                    ((MapMarker)d).textBlockDigit.Text = (string)e.NewValue));
 
         public MapMarker()
         {
