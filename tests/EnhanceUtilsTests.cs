@@ -39,10 +39,12 @@ namespace MapSnapGPS2.Tests
             Assert.InRange(progress.Count, 9, 11);
         }
 
-        [Fact]
-        public void FullRangePictureIsLeftAsItWas()
+        [Theory]
+        [InlineData(0, 255)]
+        [InlineData(128, 128)]
+        public void FullRangeOrSingleGreyPictureIsLeftAsItWas(int darkest, int lightest)
         {
-            var bitmap = GreyLevels(0, 255);
+            var bitmap = GreyLevels(darkest, lightest);
             var before = bitmap.Pixels.ToArray();
 
             EnhanceUtils.EnhanceImage(ref bitmap, null);

@@ -12,7 +12,8 @@ namespace ImageEnhancer
             var levels = GetLevels(bitmap);
             int darkEnd, lightEnd;
 
-            if (ContainsEmptyEnds(levels, 5.0 / 100.0, out darkEnd, out lightEnd))
+            // A single-level picture has no range to stretch, so it is left as it is.
+            if (ContainsEmptyEnds(levels, 5.0 / 100.0, out darkEnd, out lightEnd) && lightEnd > darkEnd)
                 ChangeLevels(ref bitmap, darkEnd, lightEnd, progress);
         }
 
