@@ -95,6 +95,11 @@ namespace MapSnapGPS2.Tests
             Assert.False(scaler.AddLocation((float)B.X, (float)B.Y, longitude, latitude, out error));
             Assert.Equal(Messages.DuplicateWorldLocation, error);
             Assert.Equal(1, scaler.CalibrationPointCount);
+
+            AddMarker(B);
+            Assert.False(scaler.UpdateLocation(1, longitude, latitude, (float)B.X, (float)B.Y, out error));
+            Assert.Equal(Messages.DuplicateWorldLocation, error);
+            AssertMapsBothWays(D);
         }
 
         [Fact]

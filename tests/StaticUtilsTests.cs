@@ -100,7 +100,7 @@ namespace MapSnapGPS2.Tests
         }
 
         [Theory]
-        [InlineData(873, 600, 800)]
+        [InlineData(873, 600, 750)]
         [InlineData(873, 800, 850)]
         [InlineData(873, 850, 860)]
         [InlineData(873, 860, 870)]

@@ -53,6 +53,8 @@ namespace MapSnapGPS2.Tests
             var clean = new Walker();
             var cleanLogger = new TrackLogger(clean.Watcher);
             clean.Walk(0, 120);
+            // Switching on the logger that is already on must leave it handling each fix once.
+            logger.Enabled = true;
 
             for (int i = 0; i < 120; i++)
             {

@@ -21,6 +21,7 @@ namespace MapSnapGPS2
         Point? scalePoint1;
         bool placeMarkersOnAnimationComplete;
         bool scalerEventHandlerAttached;
+        bool flippingBack;
 
         public Calibration()
         {
@@ -711,6 +712,10 @@ namespace MapSnapGPS2
 
         void FlipBack()
         {
+            // Once the page is flipping out, a second back would go back twice.
+            if (flippingBack)
+                return;
+            flippingBack = true;
             animatePageProjection.From = 0.0;
             animatePageProjection.To = 90.0;
             EventHandler completedHandler = null;

@@ -27,6 +27,7 @@ namespace MapSnapGPS2
         /// </summary>
         static int? _calibrationPointIndex;
         private bool useMetric = true;
+        private bool flippingBack;
 
 		public EditMarker()
 		{
@@ -59,7 +60,7 @@ namespace MapSnapGPS2
 
             // Invariant culture keeps the decimal point as '.', which matches what ParseDegrees
             // accepts.
-            Dispatcher.BeginInvoke(() => { hyperlinkButtonCurrentLocation.Content = string.Format(CultureInfo.InvariantCulture, "{0:F6}, {1:F6}, ±{2}", lastValidLocation.Latitude, lastValidLocation.Longitude, accuracy); });
+            Dispatcher.BeginInvoke(() => { hyperlinkButtonCurrentLocation.Content = string.Format(CultureInfo.InvariantCulture, "{0:F6}, {1:F6}, ±{2}", e.Position.Location.Latitude, e.Position.Location.Longitude, accuracy); });
 		}
 
 		void buttonDelete_Click(object sender, EventArgs e)
@@ -299,6 +300,10 @@ namespace MapSnapGPS2
 
         private void FlipBack()
         {
+            // Once the page is flipping out, a second back, save or cancel would go back twice.
+            if (flippingBack)
+                return;
+            flippingBack = true;
             animatePageProjection.From = 0;
             animatePageProjection.To = 90;
             // Declared before the lambda so the handler can unsubscribe itself and not run on

@@ -21,6 +21,7 @@ namespace MapSnapGPS2
         /// </summary>
         private static Point _scalePoint1;    // Saved in-between deactivation
         private static Point _scalePoint2;
+        private bool flippingBack;
 
         public EditScale()
         {
@@ -155,6 +156,10 @@ namespace MapSnapGPS2
 
         private void FlipBack()
         {
+            // Once the page is flipping out, a second back, save or cancel would go back twice.
+            if (flippingBack)
+                return;
+            flippingBack = true;
             animatePageProjection.From = 0;
             animatePageProjection.To = 90;
 

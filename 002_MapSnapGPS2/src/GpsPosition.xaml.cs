@@ -69,9 +69,9 @@ namespace MapSnapGPS2
                 this.textBlockLatitudeDMS.Text = StaticUtils.ToDMS(e.Position.Location.Latitude);
                 this.textBlockLongitudeDMS.Text = StaticUtils.ToDMS(e.Position.Location.Longitude);
 
-                // An altitude of exactly zero is shown as unknown, so a real sea-level reading
-                // also shows as unknown.
-                if (e.Position.Location.Altitude == 0)
+                // An altitude that is missing (NaN) or exactly zero is shown as unknown, so a real
+                // sea-level reading also shows as unknown.
+                if (e.Position.Location.Altitude == 0 || double.IsNaN(e.Position.Location.Altitude))
                 {
                     this.textBlockAltitudePrimary.Text = "unknown";
                 }

@@ -421,6 +421,11 @@ namespace MapSnapGPS2
                                 GC.Collect();
                                 GC.WaitForPendingFinalizers();
 
+                                // Back has already left the page and cancelled the load, so
+                                // nothing is cached and there is no second GoBack.
+                                if (stopCachingTiles)
+                                    return;
+
                                 App.CacheFile(imageFileName, imageStream);
                                 GoBackSafe();
                             });

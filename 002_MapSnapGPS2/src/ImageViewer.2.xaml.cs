@@ -114,7 +114,8 @@ namespace MapSnapGPS2
 
                 // The difference is cut down in steps of 180 until it is no more than 180, and a
                 // change above 5 degrees then reloads the tiles for the new rotation.
-                var headingDifference = Math.Abs(oldHeading - latestKnownPosition.Course);
+                // Before the first known fix both courses are the assumed 0, so nothing reloads.
+                var headingDifference = Math.Abs(oldHeading - (latestKnownPosition != null ? latestKnownPosition.Course : 0.0));
                 while (headingDifference > 180)
                 {
                     headingDifference -= 180;

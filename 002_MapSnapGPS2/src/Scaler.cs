@@ -181,6 +181,7 @@ namespace MapSnapGPS2
 			{
 				scaleImageExtents = null;				
                 imageExtents.Clear();
+                calculatedRotation = null;
                 OnScaled(isScaled = false, wasScaled);
                 errorMessage = null;
                 return true;
@@ -189,8 +190,6 @@ namespace MapSnapGPS2
 			{
 				imageExtents.Clear();
 				scaleImageExtents = CalculateExtents(calibrationPoints[0], scale);
-                // calculatedRotation is refreshed only in the one-point and multi-point branches.
-                // The unscaled branch keeps the previous value.
                 calculatedRotation = scaleImageExtents.Rotation;
                 OnScaled(isScaled = true, wasScaled);
                 errorMessage = null;
@@ -639,8 +638,8 @@ namespace MapSnapGPS2
                 this.OriginYPixel = l1.yPixels;
 
                 double realDistMetres = StaticUtils.MetresBetweenPoints(l1.latitude, l1.longitude, l2.latitude, l2.longitude);
-                // Two points with identical coordinates give zero metres here. AddLocation rejects
-                // duplicate world positions before this point is reached.
+                // Two points with identical coordinates give zero metres here. AddLocation and the
+                // coordinate updates reject duplicate world positions before this point is reached.
                 this.PixelsPerMetre = deltaXPixels / realDistMetres;
 			}
 
@@ -734,6 +733,11 @@ namespace MapSnapGPS2
         internal bool UpdateLocationGPS(int positionIndex, double longitude,
             double latitude, out string errorMessage)
         {
+            if (this.calibrationPoints.Where((p, i) => i != positionIndex && p.latitude == latitude && p.longitude == longitude).Any())
+            {
+                errorMessage = Localisation.Messages.DuplicateWorldLocation;
+                return false;
+            }
             var agg = this.calibrationPoints[positionIndex];
             var orig = agg;
             agg.latitude = latitude;
@@ -779,6 +783,11 @@ namespace MapSnapGPS2
         internal bool UpdateLocation(int positionIndex, double longitude, double latitude, 
             float xPix, float yPix, out string errorMessage)
         {
+            if (this.calibrationPoints.Where((p, i) => i != positionIndex && p.latitude == latitude && p.longitude == longitude).Any())
+            {
+                errorMessage = Localisation.Messages.DuplicateWorldLocation;
+                return false;
+            }
             var agg = this.calibrationPoints[positionIndex];
             var orig = agg;
             agg.latitude = latitude;

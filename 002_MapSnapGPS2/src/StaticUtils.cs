@@ -142,7 +142,7 @@ namespace MapSnapGPS2
             // = 32.
             double number1 = (longitudeZoneNumber - 3) / 6 + 31;
             string letters = "ABCDEFGHJKLMNPQRSTUVWXYZ";
-            int latiCount = (int)Math.Round(latitude / 8 - 0.5) + 10 + 2;
+            int latiCount = (int)Math.Floor(latitude / 8) + 10 + 2;
 
             string zoneLetter = letters.Substring(latiCount, 1);
             // Letters past 'X' fold into 'X', so the top band also covers latitudes up to 84
@@ -445,8 +445,7 @@ namespace MapSnapGPS2
         /// <summary>
         /// Picks a round number just under uBound but above lBound, working on the top two or three
         /// significant digits. For example, bounds 873 and 600 use magnitude 1, giving tests 87 and
-        /// 60; 50 beats 60? no, 75 from step 25 wins, then step 20 gives 80, which is returned as
-        /// 800.
+        /// 60; no multiple of 50 lies above 60, so 75 from step 25 wins and is returned as 750.
         /// </summary>
         public static double GetNicestNumber(double uBound, double lBound)
         {
@@ -456,15 +455,15 @@ namespace MapSnapGPS2
 
             int bestNum = uBoundTest;
             int newTest;
-            // The later checks for 25 and 20 can overwrite a match on 50, so the last multiple
-            // that passes wins.
+            // The first step whose multiple lies above the lower bound wins, so the rounder steps
+            // are tried first.
             if ((newTest = (int)(50 * Math.Floor(uBoundTest / 50f))) > lBoundTest)
                 bestNum = newTest;
-            if ((newTest = (int)(25 * Math.Floor(uBoundTest / 25f))) > lBoundTest)
+            else if ((newTest = (int)(25 * Math.Floor(uBoundTest / 25f))) > lBoundTest)
                 bestNum = newTest;
-            if ((newTest = (int)(20 * Math.Floor(uBoundTest / 20f))) > lBoundTest)
+            else if ((newTest = (int)(20 * Math.Floor(uBoundTest / 20f))) > lBoundTest)
                 bestNum = newTest;
-            if ((newTest = (int)(10 * Math.Floor(uBoundTest / 10f))) > lBoundTest)
+            else if ((newTest = (int)(10 * Math.Floor(uBoundTest / 10f))) > lBoundTest)
                 bestNum = newTest;
             else if ((newTest = (int)(5 * Math.Floor(uBoundTest / 5f))) > lBoundTest)
                 bestNum = newTest;

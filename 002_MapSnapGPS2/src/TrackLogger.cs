@@ -54,9 +54,11 @@ namespace MapSnapGPS2
             }
             set
             {
+                // Setting the value it already has changes nothing, so the handler is never
+                // subscribed twice.
+                if (enabled == value)
+                    return;
                 enabled = value;
-                // Enabling twice subscribes the handler twice, so each fix would then be processed
-                // more than once.
                 if (gps != null)
                 {
                     if (enabled)
